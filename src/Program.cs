@@ -1017,10 +1017,10 @@ namespace AlneDex.Database.Marketplace.Migration.OpportunitiesDossierState.Migra
                 System.IO.Directory.CreateDirectory(filesPath);
             }
 
-            // The name is built from the LogsDirectory and MarketplaceName settings with a literal
-            // backslash separator. With LogsDirectory "C:\Logs" and MarketplaceName "X", the path
-            // is "C:\Logs\Opportunities-State-Migration-X.txt".
-            string path = string.Format("{0}\\{1}-{2}.txt", filesPath, fileName, ConfigurationManager.AppSettings["MarketplaceName"]);
+            // The name is built from the LogsDirectory and MarketplaceName settings and joined to
+            // the folder with the system's separator. With LogsDirectory "C:\Logs" and
+            // MarketplaceName "X", the path on Windows is "C:\Logs\Opportunities-State-Migration-X.txt".
+            string path = Path.Combine(filesPath, string.Format("{0}-{1}.txt", fileName, ConfigurationManager.AppSettings["MarketplaceName"]));
             // StreamWriter with append set to false truncates an existing file. Each run therefore
             // replaces the previous log for the same marketplace name instead of adding to it.
             return !File.Exists(path)
