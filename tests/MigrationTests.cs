@@ -11,8 +11,6 @@ namespace AlneDex.Database.Marketplace.Migration.OpportunitiesDossierState.Migra
     /// </summary>
     public class MigrationTests
     {
-        private const string NoPreviousRequest = "*** No previous phase request was found! ***";
-
         [Fact]
         public void ReadsEveryIdWindowOnceAndLogsWhatTheConsoleShows()
         {
@@ -283,7 +281,7 @@ namespace AlneDex.Database.Marketplace.Migration.OpportunitiesDossierState.Migra
                   "ContractNotices": [ { "PPI": "PPI-B1" }, { "PPI": "PPI-B3" } ] }
                 """);
 
-            Assert.Equal(6, Count(run.Output, NoPreviousRequest));
+            Assert.Equal(6, Count(run.Output, "*** No previous phase request was found! ***"));
             Assert.Empty(run.Events);
         }
 
