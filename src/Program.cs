@@ -47,7 +47,7 @@ namespace AlneDex.Database.Marketplace.Migration.OpportunitiesDossierState.Migra
             // Every line of the run goes through this writer, both to the console and to the log
             // file. It must exist before anything else is written, and it is closed in the finally
             // block.
-            tw = new CustomTextWriter(Console.Out, CreateWriterInWorkingDirectory("Opportunities-State-Migration")); ;
+            tw = new CustomTextWriter(Console.Out, CreateWriterInWorkingDirectory("Opportunities-State-Migration"));
 
             tw.WriteLine("Starting Retrocompatibility Opportunities State Migration " + DateTime.Now.ToString());
 
@@ -739,7 +739,7 @@ namespace AlneDex.Database.Marketplace.Migration.OpportunitiesDossierState.Migra
                     // string equality.
                     var notawardedPPIs = awardedPPIs.Count > 0 ?
                         ReplyAnalysis.Repository.GetFromReplyAnalysisByRequestUniqueIdentifierSupplierPPIs(request.UniqueIdentifier) is PagedList<GetFromReplyAnalysisByRequestUniqueIdentifierSupplierPPIsQueryResultSet> repliesFromAwards && repliesFromAwards.Count > 0 ?
-                             repliesFromAwards.Where(item => { return !awardedPPIs.Exists(awardedItem => awardedItem.Equals(item.SupplierPPI)); }).Select(item => item.SupplierPPI).ToList() : new List<string>() : new List<string>();
+                             repliesFromAwards.Where(item => !awardedPPIs.Exists(awardedItem => awardedItem.Equals(item.SupplierPPI))).Select(item => item.SupplierPPI).ToList() : new List<string>() : new List<string>();
 
                     var previousRequest = ProcedureRequest.Repository.GetMostRecentProcedureRequestsByBuyerDossierUniqueIdentifier(dossier.UniqueIdentifier, "ConsultaQualificacao");
 
@@ -1008,13 +1008,13 @@ namespace AlneDex.Database.Marketplace.Migration.OpportunitiesDossierState.Migra
 
         private static TextWriter CreateWriterInWorkingDirectory(string fileName)
         {
-            String filesPath = ConfigurationManager.AppSettings["LogsDirectory"];
+            string filesPath = ConfigurationManager.AppSettings["LogsDirectory"];
             // A missing LogsDirectory setting makes Directory.Exists return false and
             // Directory.CreateDirectory throw. This happens before the try block in Main, so that
             // error is not logged either.
-            if (!System.IO.Directory.Exists(filesPath))
+            if (!Directory.Exists(filesPath))
             {
-                System.IO.Directory.CreateDirectory(filesPath);
+                Directory.CreateDirectory(filesPath);
             }
 
             // The name is built from the LogsDirectory and MarketplaceName settings and joined to
