@@ -737,7 +737,7 @@ namespace AlneDex.Database.Marketplace.Migration.OpportunitiesDossierState.Migra
                     // Example: awarded [A, B] and replies [A, B, C] give [C]. A supplier listed
                     // twice in the replies appears twice in the result. The comparison is exact
                     // string equality.
-                    var notawardedPPIs = awardedPPIs.Count > 0 ?
+                    var notAwardedPPIs = awardedPPIs.Count > 0 ?
                         ReplyAnalysis.Repository.GetFromReplyAnalysisByRequestUniqueIdentifierSupplierPPIs(request.UniqueIdentifier) is PagedList<GetFromReplyAnalysisByRequestUniqueIdentifierSupplierPPIsQueryResultSet> repliesFromAwards && repliesFromAwards.Count > 0 ?
                              repliesFromAwards.Where(item => !awardedPPIs.Exists(awardedItem => awardedItem.Equals(item.SupplierPPI))).Select(item => item.SupplierPPI).ToList() : new List<string>() : new List<string>();
 
@@ -756,7 +756,7 @@ namespace AlneDex.Database.Marketplace.Migration.OpportunitiesDossierState.Migra
                         if (awardedPPIs.Count > 0)
                         {
                             WritePPIsInfo("\t>>> Request awarded PPIs: ", awardedPPIs);
-                            WritePPIsInfo("\t>>> Request lost PPIs: ", notawardedPPIs);
+                            WritePPIsInfo("\t>>> Request lost PPIs: ", notAwardedPPIs);
 
                             WriteInfo("@Change ", "2nd phase AWARDED", ConsoleColor.Yellow, false);
                             WriteInfo(" opportunities replies to STATE ", "DossierUnderAnalysisPhase2", ConsoleColor.Yellow, false);
@@ -781,7 +781,7 @@ namespace AlneDex.Database.Marketplace.Migration.OpportunitiesDossierState.Migra
                                                                                                                                         request.UniqueIdentifier,
                                                                                                                                         previousRequest.UniqueIdentifier,
                                                                                                                                         awardedPPIs,
-                                                                                                                                        notawardedPPIs,
+                                                                                                                                        notAwardedPPIs,
                                                                                                                                         BusinessTransaction.CurrentContext);
 
 
